@@ -29,4 +29,16 @@ public class ProxyTunnelTests
         await tunnel.DisconnectAsync();
         Assert.False(tunnel.Running);
     }
+
+    [Fact]
+    public async Task AnEngineThatExitsWhileStartingFailsTheConnect()
+    {
+        using var tunnel = new ProxyTunnel();
+
+        var error = await Assert.ThrowsAsync<IOException>(() => tunnel.ConnectAsync(new ProxyEndpoint("x", "Vide", "Nulle part", 0, "", 1, "", ""), CancellationToken.None));
+
+        Assert.Contains("arrêté au démarrage", error.Message);
+        Assert.False(tunnel.Running);
+        await tunnel.DisconnectAsync();
+    }
 }
