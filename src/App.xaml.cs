@@ -134,6 +134,8 @@ public sealed class AsyncCommand : ICommand
 }
 static class EngineInstaller
 {
+    /// <summary>The tunnel starts the engine from here, so both read this one path.</summary>
+    public static string Folder { get; } = System.IO.Path.Combine(AppContext.BaseDirectory, "engine");
     public static async Task InstallAsync(CancellationToken cancellation = default)
     {
         // This check runs before any folder is created or download started.
@@ -141,7 +143,7 @@ static class EngineInstaller
         {
             throw new InvalidOperationException("Cette bêta prend en charge Windows x64 uniquement.");
         }
-        var destination = System.IO.Path.Combine(AppContext.BaseDirectory, "engine");
+        var destination = Folder;
         Directory.CreateDirectory(destination);
         using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         // If the first archive fails, the second is never fetched.

@@ -35,7 +35,7 @@ public sealed class ProxyTunnel : IClientTunnel
     {
         if (!IsAdministrator)
             throw new InvalidOperationException("Le tunnel exige le mode administrateur. Activez-le dans Paramètres.");
-        var folder = Path.Combine(AppContext.BaseDirectory, "engine");
+        var folder = EngineInstaller.Folder;
         if (!File.Exists(Path.Combine(folder, "sing-box.exe")) || !File.Exists(Path.Combine(folder, "wintun.dll")))
             await EngineInstaller.InstallAsync(cancellation);
         var config = Path.Combine(folder, "config.json");
