@@ -16,6 +16,8 @@ public class AsyncCommandTests
         var repeats = 0;
         var withRepeat = new AsyncCommand(() => { runs++; return hold.Task; }, _ => { }, () => repeats++);
         var withoutRepeat = new AsyncCommand(() => hold.Task, _ => { });
+        var ended = new TaskCompletionSource();
+        withoutRepeat.CanExecuteChanged += (_, _) => { if (withoutRepeat.CanExecute(null)) ended.TrySetResult(); };
 
         withRepeat.Execute(null);
         withRepeat.Execute(null);
@@ -25,7 +27,7 @@ public class AsyncCommandTests
         Assert.True(withRepeat.CanExecute(null));
         Assert.False(withoutRepeat.CanExecute(null));
         hold.SetResult();
-        await Task.Yield();
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.True(withoutRepeat.CanExecute(null));
     }
 
