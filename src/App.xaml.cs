@@ -42,9 +42,9 @@ public partial class App : Application
                 var directory = System.IO.Path.GetFullPath(e.Args[1]);
                 System.IO.Directory.CreateDirectory(directory);
                 var content = (FrameworkElement)window.Content;
-                foreach (var item in new[] { ("Connexion", "dashboard"), ("Destinations", "locations"), ("Mon compte", "account"), ("Paramètres", "settings") })
+                foreach (var item in new[] { (Page: "Connexion", Image: "dashboard"), (Page: "Destinations", Image: "locations"), (Page: "Mon compte", Image: "account"), (Page: "Paramètres", Image: "settings") })
                 {
-                    vm.Navigate(item.Item1);
+                    vm.Navigate(item.Page);
                     // Flushing work at DataBind priority lets bindings pick up the page change
                     // before measuring.
                     Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.DataBind);
@@ -63,7 +63,7 @@ public partial class App : Application
                     bitmap.Render(content);
                     var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
                     encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
-                    using var file = System.IO.File.Create(System.IO.Path.Combine(directory, item.Item2 + ".png"));
+                    using var file = System.IO.File.Create(System.IO.Path.Combine(directory, item.Image + ".png"));
                     encoder.Save(file);
                 }
                 System.IO.File.WriteAllText(System.IO.Path.Combine(directory, "render-ok.txt"), "Four WPF views rendered successfully.");
